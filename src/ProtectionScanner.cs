@@ -365,7 +365,7 @@ namespace NETReactorSlayer.Core.Analysis
                 // exactly one parameter of the encoded type.
                 if (cctor != null && cctor.HasBody &&
                     DotNetUtils.GetMethodCalls(cctor).Any(m => m.MethodSig.GetParamCount() == 1 &&
-                        m.MethodSig.GetParam(0).FullName == EncodedStrings.GetString375()))
+                        m.MethodSig.Params[0].FullName == EncodedStrings.GetString375()))
                     proxies++;
             }
             if (proxies > 0)
