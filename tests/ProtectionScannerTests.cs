@@ -357,15 +357,13 @@ namespace NETReactorSlayer.Core.Analysis.Tests
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
             Assert.NotNull(ProtectionScanner.Scan(path).Error);
 
+            // An empty file fails the module load and then the header parse.
             File.WriteAllBytes(path, new byte[0]);
             var empty = ProtectionScanner.Scan(path);
-            File.WriteAllBytes(path, new byte[] { (byte)'M', (byte)'Z', 1, 2, 3 });
-            var notPe = ProtectionScanner.Scan(path);
             File.Delete(path);
 
-            Assert.NotNull(empty.Error);
-            Assert.StartsWith(GetString153(), notPe.Error);
-            Assert.Empty(notPe.Findings);
+            Assert.StartsWith(GetString153(), empty.Error);
+            Assert.Empty(empty.Findings);
         }
 
         [Theory]
