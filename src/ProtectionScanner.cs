@@ -73,7 +73,7 @@ namespace NETReactorSlayer.Core.Analysis
                 {
                     // Runs after every Scan, whether it succeeds, falls back or fails, and always
                     // while the lock is held.
-                    ScanCleanup.A();
+                    ScanCleanup.Run();
                 }
             }
             return report;

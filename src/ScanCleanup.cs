@@ -8,7 +8,7 @@ namespace NETReactorSlayer.Core.Analysis
         /// Frees what the last scan left behind: a full collection that waits for pending
         /// finalizers, so the module's mapped memory is released before the next scan.
         /// </summary>
-        internal static void A()
+        internal static void Run()
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
