@@ -11,7 +11,7 @@ namespace NETReactorSlayer.Core.Analysis
         /// True when the module or its assembly carries a custom attribute whose type name is the
         /// obfuscator's signature name.
         /// </summary>
-        internal static bool A(ModuleDef module)
+        internal static bool HasSignatureAttribute(ModuleDef module)
         {
             var attributes = module.Assembly == null ? module.CustomAttributes
                            : module.CustomAttributes.Concat(module.Assembly.CustomAttributes);

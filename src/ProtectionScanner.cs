@@ -467,7 +467,7 @@ namespace NETReactorSlayer.Core.Analysis
 
         private static void ScanObfuscatorSignature(ModuleDef module, ProtectionReport report)
         {
-            if (ObfuscatorDetector.A(module))
+            if (ObfuscatorDetector.HasSignatureAttribute(module))
                 report.Findings.Add(new ProtectionFinding(EncodedStrings.GetString194(), EncodedStrings.GetString195(),
                     FindingKind.Obfuscation, EncodedStrings.GetString196(), true));
         }
