@@ -486,10 +486,10 @@ namespace NETReactorSlayer.Core.Analysis
             if (names.Count == 0)
                 return;
 
-            int shortNames = names.Count(IsObfuscatedName);
+            int obfuscatedNames = names.Count(IsObfuscatedName);
             // Integer division truncates. Three flagged names of 20 give 15, which is reported; 14
             // of 100 give 14, which is not.
-            int pct = shortNames * 100 / names.Count;
+            int pct = obfuscatedNames * 100 / names.Count;
             if (pct >= 15)
                 report.Findings.Add(new ProtectionFinding(EncodedStrings.GetString197(), EncodedStrings.GetString198(),
                     FindingKind.Obfuscation, string.Format(EncodedStrings.GetString199(), pct), false));
