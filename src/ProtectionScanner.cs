@@ -196,8 +196,7 @@ namespace NETReactorSlayer.Core.Analysis
 
             // Stage two runs only when stage one found nothing. It inspects the module's global
             // static constructor.
-            var globalType = module.GlobalType;
-            var globalConstructor = globalType?.FindStaticConstructor();
+            var globalConstructor = module.GlobalType?.FindStaticConstructor();
             if (globalConstructor != null && globalConstructor.HasBody)
             {
                 foreach (var instr in globalConstructor.Body.Instructions)
